@@ -33,7 +33,7 @@ namespace Calrifen
             {
                 if (System.IO.File.Exists(directory + "\\" + inputFile))
                 {
-                    dbConnection = string.Format("Data Source={0}", inputFile);
+                    dbConnection = string.Format("Data Source={0}", System.IO.Path.Combine(directory, inputFile));
                 }
                 else
                 {
