@@ -325,7 +325,7 @@ namespace Calrifen
             // #################### Loggcode
             if (lw.GetLogStatements())
             {
-                if (!lw.WriteLog(System.IO.Directory.GetCurrentDirectory() + "\\" + sLogFile, "DB-GetValue ", "Table: " + tableName + " Cond: " + Condition))
+                if (!lw.WriteLog(System.IO.Directory.GetCurrentDirectory() + "\\" + sLogFile, "DB-Delete", "Table: " + tableName + " Cond: " + Condition))
                     return false;
             }
             // #################### Loggcode
