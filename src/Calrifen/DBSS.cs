@@ -56,6 +56,7 @@ namespace Calrifen
             {
                 msgError = "Parameters Array field and value of different sizes";
                 lw.WriteLog(System.IO.Directory.GetCurrentDirectory() + "\\" + sLogFile, "DB-Constructor2", msgError);
+                return;
             }
             // Building of connection string
             for (int idx = 0; idx < connectionOpts.Length; idx++)
