@@ -13,7 +13,7 @@ class Program
         int rows = 0;
         string value = "";
 
-        Console.WriteLine("create table: " + db.NoQuery("create table if not exists items (name text, price real);", ref rows));
+        Console.WriteLine("create table: " + db.NoQuery("create table items (name text, price real);", ref rows));
         Console.WriteLine("insert: " + db.Insert("items", new[] { "name", "price" }, new[] { "apple", "1.5" }));
         Console.WriteLine("insert: " + db.Insert("items", new[] { "name", "price" }, new[] { "fig", "2" }));
         Console.WriteLine("update: " + db.UpdateGetAffected("items", new[] { "price" }, new[] { "1.75" }, "name = 'apple'", ref rows) + ", rows: " + rows);
