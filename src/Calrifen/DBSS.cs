@@ -75,11 +75,11 @@ namespace Calrifen
             DataTable dt = new DataTable();
             try
             {
-                SQLiteConnection cnn = new SQLiteConnection(this.dbConnection);
+                using SQLiteConnection cnn = new SQLiteConnection(this.dbConnection);
                 cnn.Open();
-                SQLiteCommand mycommand = new SQLiteCommand(cnn);
+                using SQLiteCommand mycommand = new SQLiteCommand(cnn);
                 mycommand.CommandText = sql;
-                SQLiteDataReader reader = mycommand.ExecuteReader();
+                using SQLiteDataReader reader = mycommand.ExecuteReader();
                 dt.Load(reader);
                 reader.Close();
                 cnn.Close();
@@ -131,9 +131,9 @@ namespace Calrifen
                 if (System.IO.File.Exists(file))
                     System.IO.File.Delete(file);
                
-                SQLiteConnection cnn = new SQLiteConnection(this.dbConnection);
+                using SQLiteConnection cnn = new SQLiteConnection(this.dbConnection);
                 cnn.Open();
-                SQLiteCommand mycommand = new SQLiteCommand(cnn);
+                using SQLiteCommand mycommand = new SQLiteCommand(cnn);
                 mycommand.CommandText = sql;
                 if (string.IsNullOrEmpty(sgStmtTbls))
                     dtTableDataValues.TableName = "";
@@ -142,7 +142,7 @@ namespace Calrifen
                     dtTableDataValues.TableName = this.sgStmtTbls;
                     this.sgStmtTbls = "";   //muss fuer den naechsten Aufruf leer gesetzt sein
                 }
-                SQLiteDataReader reader = mycommand.ExecuteReader();
+                using SQLiteDataReader reader = mycommand.ExecuteReader();
                 dtTableDataValues.Load(reader);
                 reader.Close();
                 cnn.Close();
@@ -173,9 +173,9 @@ namespace Calrifen
             bool bQueried = false;
             try
             {
-                SQLiteConnection cnn = new SQLiteConnection(this.dbConnection);
+                using SQLiteConnection cnn = new SQLiteConnection(this.dbConnection);
                 cnn.Open();
-                SQLiteCommand mycommand = new SQLiteCommand(cnn);
+                using SQLiteCommand mycommand = new SQLiteCommand(cnn);
                 mycommand.CommandText = sql;
                 rowsUpdated = mycommand.ExecuteNonQuery();
                 if (lw.GetLogStatements())
@@ -208,9 +208,9 @@ namespace Calrifen
             object Ret = null;
             try
             {
-                SQLiteConnection cnn = new SQLiteConnection(this.dbConnection);
+                using SQLiteConnection cnn = new SQLiteConnection(this.dbConnection);
                 cnn.Open();
-                SQLiteCommand mycommand = new SQLiteCommand(cnn);
+                using SQLiteCommand mycommand = new SQLiteCommand(cnn);
                 mycommand.CommandText = sql;
                 Ret = mycommand.ExecuteScalar();
                 cnn.Close();

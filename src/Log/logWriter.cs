@@ -40,13 +40,16 @@ namespace Log
                     sw = new StreamWriter(file);
                 else
                     sw = File.AppendText(file);
-                sw.WriteLine("************************************************************");
-                sw.WriteLine("Where: " + module);
-                sw.WriteLine("When:  " + System.DateTime.Now);
-                sw.WriteLine("What:  " + msg);
-                sw.WriteLine();
-                sw.Close();
-                sw.Dispose();
+                using (sw)
+                {
+                    sw.WriteLine("************************************************************");
+                    sw.WriteLine("Where: " + module);
+                    sw.WriteLine("When:  " + System.DateTime.Now);
+                    sw.WriteLine("What:  " + msg);
+                    sw.WriteLine();
+                    sw.Close();
+                    sw.Dispose();
+                }
                 succ = true;
             }
             catch (Exception ex)
