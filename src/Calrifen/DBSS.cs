@@ -88,6 +88,7 @@ namespace Calrifen
             catch (Exception ex)
             {
                 lw.WriteLog(System.IO.Directory.GetCurrentDirectory() + "\\" + sLogFile, "DB-GetDataTable", ex.Message);
+                throw;
             }
             return dt;
         }
@@ -408,9 +409,11 @@ namespace Calrifen
 
             try
             {
+                bool bCleared = true;
                 foreach (DataRow row in GetDataTable("select NAME from SQLITE_MASTER where type='table' order by NAME;").Rows)
-                    ClearTable(row["NAME"].ToString());
-                return true;
+                    if (!ClearTable(row["NAME"].ToString()))
+                        bCleared = false;
+                return bCleared;
             }
             catch (Exception ex)
             {
@@ -435,8 +438,7 @@ namespace Calrifen
 
             try
             {
-                NoQuery(string.Format("delete from {0};", table), ref rowsDeleted);
-                return true;
+                return NoQuery(string.Format("delete from {0};", table), ref rowsDeleted);
             }
             catch (Exception ex)
             {
