@@ -455,7 +455,7 @@ namespace Calrifen
             int rowsUpdated = 0;
             try
             {
-                SetStmtTable("Dummy");
+                SetStmtTable("");
                 return NoQuery("Vacuum;", ref rowsUpdated);
             }
             catch (Exception)
