@@ -95,9 +95,8 @@ namespace Calrifen
 
         public bool SetStmtTable(string spTableName)
         {
-            bool bRet = true;
             this.sgStmtTbls = spTableName;
-            return bRet;
+            return true;
         }
 
         public bool SetStmtProtok(bool bSetProtok)

@@ -11,9 +11,8 @@ namespace Log
         //############################ Zugriffsmethoden
         public bool SetLogStatements(bool bSet)
         {
-            bool bRetVal = true;
             bStmtProtok = bSet;
-            return bRetVal;
+            return true;
         }
 
         public bool GetLogStatements()
